@@ -7,6 +7,8 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
+using CilOpCodes = Mono.Cecil.Cil.OpCodes;
+using OpCodes = System.Reflection.Emit.OpCodes;
 
 namespace MonoMod.Utils;
 
@@ -554,7 +556,7 @@ public static class RuntimeAsync {
             var module = il.Body.Method.Module;
             GenericInstanceMethod genericOverload = new(module.ImportReference(method));
             genericOverload.GenericArguments.Add(module.ImportReference(genericArgument));
-            il.Emit(OpCodes.Call, genericOverload);
+            il.Emit(CilOpCodes.Call, genericOverload);
         }
 
         Helpers.ThrowIfArgumentNull(il);
@@ -588,16 +590,16 @@ public static class RuntimeAsync {
             }
         } else {
             if (awaitableType.Is(holder.T_Task)) {
-                il.Emit(OpCodes.Call, holder.Await_Task);
+                il.Emit(CilOpCodes.Call, holder.Await_Task);
                 return;
             } else if (awaitableType.Is(holder.T_ValueTask)) {
-                il.Emit(OpCodes.Call, holder.Await_ValueTask);
+                il.Emit(CilOpCodes.Call, holder.Await_ValueTask);
                 return;
             } else if (awaitableType.Is(holder.T_ConfiguredTaskAwaitable)) {
-                il.Emit(OpCodes.Call, holder.Await_ConfiguredTaskAwaitable);
+                il.Emit(CilOpCodes.Call, holder.Await_ConfiguredTaskAwaitable);
                 return;
             } else if (awaitableType.Is(holder.T_ConfiguredValueTaskAwaitable)) {
-                il.Emit(OpCodes.Call, holder.Await_ConfiguredValueTaskAwaitable);
+                il.Emit(CilOpCodes.Call, holder.Await_ConfiguredValueTaskAwaitable);
                 return;
             }
         }
@@ -646,36 +648,36 @@ public static class RuntimeAsync {
             // The variable must be added to the body before any instruction refers to it.
             var definitionLocal = new VariableDefinition(imported);
             il.Body.Variables.Add(definitionLocal);
-            il.Emit(OpCodes.Stloc, definitionLocal);
-            il.Emit(OpCodes.Ldloca, definitionLocal);
+            il.Emit(CilOpCodes.Stloc, definitionLocal);
+            il.Emit(CilOpCodes.Ldloca, definitionLocal);
         }
 
         var awaiterLocal = new VariableDefinition(awaiterType);
         il.Body.Variables.Add(awaiterLocal);
-        il.Emit(OpCodes.Callvirt, getAwaiter);
-        il.Emit(OpCodes.Stloc, awaiterLocal);
+        il.Emit(CilOpCodes.Callvirt, getAwaiter);
+        il.Emit(CilOpCodes.Stloc, awaiterLocal);
 
         // The Nop is created now but appended only after the await call, where it serves as the
         // branch target.
-        var skipAwait = il.Create(OpCodes.Nop);
+        var skipAwait = il.Create(CilOpCodes.Nop);
 
         // if (awaiter.IsCompleted) goto skip
         // Resolve the awaiter type to learn whether it is a value type, so that its address is loaded instead of its value.
         var awaiterIsValueType = awaiterType.SafeResolve()?.IsValueType ?? awaiterType.IsValueType;
-        il.Emit(awaiterIsValueType ? OpCodes.Ldloca : OpCodes.Ldloc, awaiterLocal);
-        il.Emit(OpCodes.Callvirt, isCompleted);
-        il.Emit(OpCodes.Brtrue, skipAwait);
+        il.Emit(awaiterIsValueType ? CilOpCodes.Ldloca : CilOpCodes.Ldloc, awaiterLocal);
+        il.Emit(CilOpCodes.Callvirt, isCompleted);
+        il.Emit(CilOpCodes.Brtrue, skipAwait);
 
         // await awaiter
-        il.Emit(OpCodes.Ldloc, awaiterLocal);
-        il.Emit(OpCodes.Call, genericAwaitAwaiter);
+        il.Emit(CilOpCodes.Ldloc, awaiterLocal);
+        il.Emit(CilOpCodes.Call, genericAwaitAwaiter);
 
         // skip:
         il.Append(skipAwait);
 
         // return awaiter.GetResult();
-        il.Emit(awaiterIsValueType ? OpCodes.Ldloca : OpCodes.Ldloc, awaiterLocal);
-        il.Emit(OpCodes.Callvirt, getResult);
+        il.Emit(awaiterIsValueType ? CilOpCodes.Ldloca : CilOpCodes.Ldloc, awaiterLocal);
+        il.Emit(CilOpCodes.Callvirt, getResult);
     }
 
     [DoesNotReturn]
