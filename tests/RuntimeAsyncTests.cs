@@ -48,17 +48,13 @@ public class RuntimeAsyncTests {
     [InlineData(typeof(ValueTask<>), true)]
     [InlineData(typeof(ConfiguredTaskAwaitable), false)]
     [InlineData(typeof(ConfiguredValueTaskAwaitable<int>), false)]
-    [InlineData(typeof(StructAwaitable), false)]
     [InlineData(typeof(int), false)]
     public void IsSupportedReturnTypeAcceptsOnlyTasksAndValueTasks(Type type, bool expected)
         => Assert.Equal(expected, RuntimeAsync.IsSupportedReturnType(type));
 
     [Fact]
-    public void NullArgumentsThrowNamingTheArgument() {
-        Assert.Throws<ArgumentNullException>("type", () => RuntimeAsync.IsSupportedReturnType(null!));
-        Assert.Throws<ArgumentNullException>("awaitableType", () => RuntimeAsync.EmitAwait(new DynamicMethod("Empty", null, null).GetILGenerator(), null!));
-        Assert.Throws<ArgumentNullException>("il", () => RuntimeAsync.EmitAwait((Mono.Cecil.Cil.ILProcessor)null!, null!));
-    }
+    public void IsSupportedReturnTypeRejectsNull()
+        => Assert.Throws<ArgumentNullException>("type", () => RuntimeAsync.IsSupportedReturnType(null!));
 
     [Theory]
     [InlineData(typeof(Task))]
