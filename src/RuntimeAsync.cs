@@ -804,17 +804,17 @@ public static class RuntimeAsync {
 
                     // The first constraint on the awaiter type parameter is taken as the
                     // notification interface that the method requires.
-                    var awaitableType = method.GetGenericArguments()[0].GetGenericParameterConstraints()[0];
+                    var notificationInterface = method.GetGenericArguments()[0].GetGenericParameterConstraints()[0];
 
                     if (method.Name == nameof(AsyncHelpers.AwaitAwaiter)) {
                         // signature:
                         // void AwaitAwaiter<TAwaiter>(TAwaiter awaiter) where TAwaiter : INotifyCompletion
-                        T_INotifyCompletion = awaitableType;
+                        T_INotifyCompletion = notificationInterface;
                         AwaitAwaiter = method;
                     } else {
                         // signature:
                         // void UnsafeAwaitAwaiter<TAwaiter>(TAwaiter awaiter) where TAwaiter : ICriticalNotifyCompletion
-                        T_ICriticalNotifyCompletion = awaitableType;
+                        T_ICriticalNotifyCompletion = notificationInterface;
                         UnsafeAwaitAwaiter = method;
                     }
                 }
