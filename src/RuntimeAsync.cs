@@ -309,9 +309,9 @@ public static class RuntimeAsync {
             // GetAwaiter on a struct awaitable needs a managed pointer as its receiver, so the
             // value on the stack is spilled to a local and its address pushed. Reference-type
             // awaitables stay on the stack as they are.
-            var definitionLocal = il.DeclareLocal(awaitableType);
-            il.Emit(OpCodes.Stloc, definitionLocal);
-            il.Emit(OpCodes.Ldloca, definitionLocal);
+            var awaitableLocal = il.DeclareLocal(awaitableType);
+            il.Emit(OpCodes.Stloc, awaitableLocal);
+            il.Emit(OpCodes.Ldloca, awaitableLocal);
         }
 
         // The awaiter is read three times (IsCompleted, the await call, GetResult), so it is kept
@@ -646,10 +646,10 @@ public static class RuntimeAsync {
 
         if (imported.IsValueType) {
             // The variable must be added to the body before any instruction refers to it.
-            var definitionLocal = new VariableDefinition(imported);
-            il.Body.Variables.Add(definitionLocal);
-            il.Emit(CilOpCodes.Stloc, definitionLocal);
-            il.Emit(CilOpCodes.Ldloca, definitionLocal);
+            var awaitableLocal = new VariableDefinition(imported);
+            il.Body.Variables.Add(awaitableLocal);
+            il.Emit(CilOpCodes.Stloc, awaitableLocal);
+            il.Emit(CilOpCodes.Ldloca, awaitableLocal);
         }
 
         var awaiterLocal = new VariableDefinition(awaiterType);
