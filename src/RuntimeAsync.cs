@@ -390,16 +390,16 @@ public static class RuntimeAsync {
 
         // End of the Cecil chain. Fall back to reflection on the original type.
         var refl = ReflectionHelper.ResolveReflection(type);
-        var pi = isPropertyGetter
+        var reflectionMember = isPropertyGetter
             ? refl.GetProperty(name, BindingFlags.Public | BindingFlags.Instance)?.GetGetMethod()
             : refl.GetMethod(name, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
-        if (pi is null) {
+        if (reflectionMember is null) {
             member = null;
             returnType = null;
             return false;
         }
-        member = module.ImportReference(pi);
-        returnType = module.ImportReference(pi.ReturnType);
+        member = module.ImportReference(reflectionMember);
+        returnType = module.ImportReference(reflectionMember.ReturnType);
         return true;
     }
 
