@@ -564,7 +564,7 @@ public static class RuntimeAsync {
         var holder = GetHolder();
 
         // For generic instances, compare the element type against the well-known generic definitions.
-        var resolvedAwaitable = awaitableType is GenericInstanceType gi
+        var definition = awaitableType is GenericInstanceType gi
             ? gi.ElementType
             : awaitableType;
 
@@ -575,16 +575,16 @@ public static class RuntimeAsync {
             // All four well-known generic awaitables have exactly one type argument.
             var genericArg = (awaitableType as GenericInstanceType)?.GenericArguments[0] ?? awaitableType.GenericParameters[0];
 
-            if (resolvedAwaitable.Is(holder.T_TaskT)) {
+            if (definition.Is(holder.T_TaskT)) {
                 EmitGenericCall(il, holder.Await_TaskT, genericArg);
                 return;
-            } else if (resolvedAwaitable.Is(holder.T_ValueTaskT)) {
+            } else if (definition.Is(holder.T_ValueTaskT)) {
                 EmitGenericCall(il, holder.Await_ValueTaskT, genericArg);
                 return;
-            } else if (resolvedAwaitable.Is(holder.T_ConfiguredTaskAwaitableT)) {
+            } else if (definition.Is(holder.T_ConfiguredTaskAwaitableT)) {
                 EmitGenericCall(il, holder.Await_ConfiguredTaskAwaitableT, genericArg);
                 return;
-            } else if (resolvedAwaitable.Is(holder.T_ConfiguredValueTaskAwaitableT)) {
+            } else if (definition.Is(holder.T_ConfiguredValueTaskAwaitableT)) {
                 EmitGenericCall(il, holder.Await_ConfiguredValueTaskAwaitableT, genericArg);
                 return;
             }
